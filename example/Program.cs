@@ -21,6 +21,23 @@ while (host.IsLoaded && (line = Console.ReadLine()) != null)
             case "menu":
                 for (var i = 0; i < host.Buttons.Count; i++) Console.WriteLine($"{i}: {host.Buttons[i].Caption}");
                 break;
+            case "pay":
+                payments.Add(host.Pay(decimal.Parse(words[1], CultureInfo.InvariantCulture), Word(2, "Card")));
+                Console.WriteLine($"paid, payment {payments.Count}");
+                break;
+            case "paysilent":
+                var payment = host.Pay(decimal.Parse(words[1], CultureInfo.InvariantCulture), customData: Word(2, null), silently: true);
+                if (payment != null) payments.Add(payment);
+                Console.WriteLine(payment == null ? "the plug-in cannot pay silently" : $"paid silently, payment {payments.Count}");
+                break;
+            case "refund":
+                host.Refund(payments[int.Parse(Word(1, $"{payments.Count}")) - 1]);
+                Console.WriteLine("refunded");
+                break;
+            case "cancel":
+                host.Cancel(payments[int.Parse(Word(1, $"{payments.Count}")) - 1]);
+                Console.WriteLine("cancelled");
+                break;
             case "press":
                 host.PressButton(int.Parse(words[1]));
                 break;
@@ -32,13 +49,13 @@ while (host.IsLoaded && (line = Console.ReadLine()) != null)
                 host.Unload();
                 break;
             default:
-                Console.WriteLine("commands: menu, press <n>, culture <name> [ui name], quit");
+                Console.WriteLine("commands: pay <sum> [payment type], paysilent <sum> [custom data as JSON], refund [n], cancel [n], menu, press <n>, culture <name> [ui name], quit");
                 break;
         }
     }
-    catch (PaymentActionFailedException ex)
+    catch (Exception ex)
     {
-        Console.WriteLine($"payment failed: {ex.Message}");
+        Console.WriteLine(ex is PaymentActionFailedException ? $"payment failed: {ex.Message}" : $"error: {ex.Message}");
     }
 }
 Console.WriteLine($"plug-in unloaded: {host.Buttons.Count} buttons, {host.PaymentSystems.Count} payment systems");

@@ -1,9 +1,13 @@
+using EcrxTerminal;
 using FrontHost;
+using Microsoft.Data.Sqlite;
 using Resto.Front.Api.ECRXConnectGE.Properties;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,6 +23,7 @@ public abstract class PluginTest : IDisposable
 
     protected readonly Queue<string> Keyboard = new();
     protected readonly PluginHost Host;
+    private readonly List<Terminal> _terminals = [];
 
     protected PluginTest()
     {
@@ -33,9 +38,36 @@ public abstract class PluginTest : IDisposable
 
     protected void Load() => Host.Load(typeof(Resto.Front.Api.ECRXConnectGE.ECRXConnectGE).Assembly);
 
+    /// <summary>
+    /// Starts a terminal stand-in on a free port of this machine.
+    /// </summary>
+    protected Terminal StartTerminal(decimal balance, out int port)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var terminal = new Terminal(port, balance, _ => { });
+        _terminals.Add(terminal);
+        return terminal;
+    }
+
+    /// <summary>
+    /// The operation id and closed flag of the document the plug-in stored last, if any.
+    /// </summary>
+    protected (string OperationId, bool IsClosed)? LastDocument()
+    {
+        var file = Directory.GetFiles(Host.GetDataStorageDirectoryPath(), "*.sdf", SearchOption.AllDirectories)[0];
+        using var connection = new SqliteConnection($"Data Source={file}");
+        connection.Open();
+        using var reader = new SqliteCommand("SELECT OperationId, IsClosed FROM DocumentECRs ORDER BY Id DESC LIMIT 1", connection).ExecuteReader();
+        return reader.Read() ? (reader.GetString(0), reader.GetBoolean(1)) : null;
+    }
+
     public void Dispose()
     {
         Host.Dispose();
+        _terminals.ForEach(terminal => terminal.Dispose());
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = null;
     }
 }
