@@ -41,6 +41,9 @@ while (host.IsLoaded && (line = Console.ReadLine()) != null)
             case "press":
                 host.PressButton(int.Parse(words[1]));
                 break;
+            case "closesession":
+                host.CloseCafeSession();
+                break;
             case "culture":
                 host.ChangeCulture(new CultureInfo(words[1]), new CultureInfo(Word(2, words[1])));
                 Console.WriteLine($"culture {CultureInfo.CurrentCulture.Name}, ui culture {CultureInfo.CurrentUICulture.Name}");
@@ -49,7 +52,7 @@ while (host.IsLoaded && (line = Console.ReadLine()) != null)
                 host.Unload();
                 break;
             default:
-                Console.WriteLine("commands: pay <sum> [payment type], paysilent <sum> [custom data as JSON], refund [n], cancel [n], menu, press <n>, culture <name> [ui name], quit");
+                Console.WriteLine("commands: pay <sum> [payment type], paysilent <sum> [custom data as JSON], refund [n], cancel [n], menu, press <n>, closesession, culture <name> [ui name], quit");
                 break;
         }
     }

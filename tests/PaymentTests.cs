@@ -1,7 +1,6 @@
+using FrontHost;
 using Resto.Front.Api.ECRXConnectGE.Model;
 using Resto.Front.Api.Exceptions;
-using FrontHost;
-using System.Collections.Specialized;
 using System.Linq;
 using Xunit;
 
@@ -70,12 +69,7 @@ public class PaymentTests : PluginTest
     public void Pay_WithMultipleTerminals_GoesToTheTerminalOfThePaymentType()
     {
         var visa = StartTerminal(50, out var visaPort);
-        Set("UseMultipleTerminals", true);
-        Set("ServersMultiple", new StringCollection { "Visa|127.0.0.1" });
-        Set("PortsMultiple", new StringCollection { $"Visa|{visaPort}" });
-        Set("ApiVersionsMultiple", new StringCollection { "Visa|1" });
-        Set("CurrenciesMultiple", new StringCollection { "Visa|981" });
-        Set("LanguaresMultiple", new StringCollection { "Visa|EN" });
+        UseMultipleTerminals(("Visa", visaPort));
 
         Host.Pay(3, "Visa");
         Host.Pay(4, "Cash card");

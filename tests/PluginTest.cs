@@ -4,8 +4,10 @@ using Microsoft.Data.Sqlite;
 using Resto.Front.Api.ECRXConnectGE.Properties;
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -35,6 +37,25 @@ public abstract class PluginTest : IDisposable
     }
 
     protected static void Set(string name, object value) => Settings.Default[name] = value;
+
+    /// <summary>
+    /// Routes each payment type to the terminal stand-in on its port.
+    /// </summary>
+    protected static void UseMultipleTerminals(params (string PaymentType, int Port)[] terminals)
+    {
+        StringCollection List(Func<(string, int Port), object> value)
+        {
+            var list = new StringCollection();
+            list.AddRange(terminals.Select(t => $"{t.PaymentType}|{value(t)}").ToArray());
+            return list;
+        }
+        Set("UseMultipleTerminals", true);
+        Set("ServersMultiple", List(_ => "127.0.0.1"));
+        Set("PortsMultiple", List(t => t.Port));
+        Set("ApiVersionsMultiple", List(_ => 1));
+        Set("CurrenciesMultiple", List(_ => 981));
+        Set("LanguaresMultiple", List(_ => "EN"));
+    }
 
     protected void Load() => Host.Load(typeof(Resto.Front.Api.ECRXConnectGE.ECRXConnectGE).Assembly);
 
