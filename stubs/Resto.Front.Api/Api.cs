@@ -94,9 +94,11 @@ namespace Resto.Front.Api.Attributes
     /// Metadata only: the stand-in host checks no licence.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class PluginLicenseModuleIdAttribute(int moduleId) : Attribute
+    public sealed class PluginLicenseModuleIdAttribute : Attribute
     {
-        public int ModuleId { get; } = moduleId;
+        public PluginLicenseModuleIdAttribute(int moduleId)
+        {
+        }
     }
 }
 
@@ -104,9 +106,11 @@ namespace Resto.Front.Api.Exceptions
 {
     public class PluginSettingsException(string message) : Exception(message);
 
-    public class PaymentActionFailedException(string message, bool canRetry) : Exception(message)
+    public class PaymentActionFailedException : Exception
     {
-        public bool CanRetry { get; } = canRetry;
+        public PaymentActionFailedException(string message, bool canRetry) : base(message)
+        {
+        }
     }
 }
 

@@ -33,7 +33,7 @@ public sealed class PluginHost(string root, Func<string> readLine, Action<string
     public List<string> Messages { get; } = [];
     public List<string> Slips { get; } = [];
     public bool IsLoaded => _plugin != null;
-    public string LogFile => Path.Combine(root, "Logs", $"plugin-{_name}.log");
+    private string LogFile => Path.Combine(root, "Logs", $"plugin-{_name}.log");
 
     /// <summary>
     /// Creates the assembly's plug-in; a plug-in that shuts itself down while starting is unloaded.
@@ -89,7 +89,7 @@ public sealed class PluginHost(string root, Func<string> readLine, Action<string
     public void Cancel(Payment payment) =>
         PaymentSystems.Last().EmergencyCancelPayment(payment.Sum, payment.Order.Id, payment.Item.Type.Id, Guid.NewGuid(), null, null, this, this, payment.Context);
 
-    public IPaymentType GetPaymentType(string name)
+    private IPaymentType GetPaymentType(string name)
     {
         var type = _paymentTypes.FirstOrDefault(t => t.Name == name);
         if (type == null) _paymentTypes.Add(type = new PaymentType(Guid.NewGuid(), name, PaymentTypeKind.Card));
