@@ -1,7 +1,11 @@
 using FrontHost;
 using Resto.Front.Api.ECRXConnectGE.Model;
 using Resto.Front.Api.Exceptions;
+using System;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ECRXConnectGE.Tests;
@@ -9,11 +13,12 @@ namespace ECRXConnectGE.Tests;
 public class PaymentTests : PluginTest
 {
     private readonly EcrxTerminal.Terminal _terminal;
+    private readonly int _port;
 
     public PaymentTests()
     {
-        _terminal = StartTerminal(100, out var port);
-        Set("Port", port);
+        _terminal = StartTerminal(100, out _port);
+        Set("Port", _port);
         Load();
     }
 
@@ -52,6 +57,18 @@ public class PaymentTests : PluginTest
         Assert.Equal(2, Host.Slips.Count(slip => slip.StartsWith("VOID")));
         var again = Assert.Throws<PaymentActionFailedException>(() => Host.Refund(refunded));
         Assert.Equal("Operation not found or already voided", again.Message);
+    }
+
+    [Fact]
+    public async Task Refund_AfterAStatusNobodyRead_TakesItsOwnResult()
+    {
+        var paid = Host.Pay(10);
+        using (var client = new HttpClient())
+            (await client.PostAsync($"http://127.0.0.1:{_port}/v1/executeposcmd", new StringContent("""{"command":"VOID","properties":{"originalOperationId":"unknown"}}"""))).EnsureSuccessStatusCode();
+
+        Host.Refund(paid);
+
+        Assert.StartsWith("VOID", Host.Slips.Last());
     }
 
     [Fact]
@@ -107,6 +124,39 @@ public class PaymentFailureTests : PluginTest
 
         Assert.Equal("Error: the terminal did not answer", failure.Message);
         Assert.Equal(before, LastDocument());
+    }
+
+    [Fact]
+    public async Task TerminalFailingItsEventRequests_PaymentRefundAndReportFinish()
+    {
+        StartTerminal(10, out var port).Dispose();
+        using var failing = new HttpListener();
+        failing.Prefixes.Add($"http://127.0.0.1:{port}/");
+        failing.Start();
+        _ = Task.Run(() =>
+        {
+            while (true)
+            {
+                var context = failing.GetContext();
+                var openpos = context.Request.Url.AbsolutePath.EndsWith("openpos");
+                context.Response.StatusCode = openpos ? 200 : 500;
+                if (openpos) context.Response.OutputStream.Write("""{"accessToken":"token"}"""u8);
+                context.Response.Close();
+            }
+        });
+        StartTerminal(10, out var working);
+        Set("Port", working);
+        Load();
+        var paid = Host.Pay(1);
+        Set("Port", port);
+        Set("WaitingTimeInSeconds", 1);
+
+        await Task.Run(() =>
+        {
+            Assert.Equal("Error: the terminal did not answer", Assert.Throws<PaymentActionFailedException>(() => Host.Pay(1)).Message);
+            Assert.Equal("Error: the terminal did not answer", Assert.Throws<PaymentActionFailedException>(() => Host.Refund(paid)).Message);
+            Host.PressButton(Host.Buttons.FindIndex(b => b.Caption.EndsWith("X Report")));
+        }).WaitAsync(TimeSpan.FromSeconds(60));
     }
 
     [Fact]

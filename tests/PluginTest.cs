@@ -21,7 +21,7 @@ namespace ECRXConnectGE.Tests;
 /// </summary>
 public abstract class PluginTest : IDisposable
 {
-    private static readonly string Root = Path.Combine(Path.GetTempPath(), $"ecrx-tests-{Environment.ProcessId}");
+    protected static readonly string Root = Path.Combine(Path.GetTempPath(), $"ecrx-tests-{Environment.ProcessId}");
 
     protected readonly Queue<string> Keyboard = new();
     protected readonly PluginHost Host;
@@ -33,6 +33,7 @@ public abstract class PluginTest : IDisposable
         Set("BankName", "Test Bank");
         Set("Server", "127.0.0.1");
         Set("UseMultipleTerminals", false);
+        Set("WaitingTimeInSeconds", 60);
         Host = new PluginHost(Root, () => Keyboard.Count > 0 ? Keyboard.Dequeue() : null, _ => { });
     }
 

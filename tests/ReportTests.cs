@@ -1,5 +1,7 @@
 using FrontHost;
 using Resto.Front.Api.Exceptions;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -78,6 +80,20 @@ public class ReportTests : PluginTest
     public void CloseDocumentsFromTheLogs_ClosesTheRefundDocument()
     {
         var refund = RefundDocument();
+
+        Press("Close documents from the logs");
+
+        Assert.True(Closed(refund.DocumentNr));
+    }
+
+    [Fact]
+    public void CloseDocumentsFromTheLogs_ReadsArchivedLogs()
+    {
+        var refund = RefundDocument();
+        var log = Path.Combine(Root, "Logs", "plugin-Resto.Front.Api.ECRXConnectGE.log");
+        using (var archive = ZipFile.Open(Path.ChangeExtension(log, ".zip"), ZipArchiveMode.Create))
+            archive.CreateEntryFromFile(log, Path.GetFileName(log));
+        File.WriteAllText(log, "");
 
         Press("Close documents from the logs");
 

@@ -210,9 +210,8 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.PaymentProcessor
                     }
                 }
 
-                // Storage and rollback data are written only after the slips are printed. A print
-                // exception therefore lands in the general catch and fails the payment even though
-                // the terminal approved it, and nothing is saved as successful.
+                // Storage and rollback data are written after the slips are printed. Helper.Print
+                // only logs a print error, so a failed slip does not fail an approved payment.
                 _storage.Save(result.operationID, result.documentNr, true);
                 // The whole result is kept as rollback data so that a later refund or emergency
                 // cancel can read its operationID through GetOperationId.

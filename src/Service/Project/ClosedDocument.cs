@@ -8,6 +8,7 @@ using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -83,7 +84,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
             foreach (string filePath in logFiles)
             {
                 if (!IsFileAvailable(filePath)) { continue; }
-                foreach (string line in File.ReadLines(filePath))
+                foreach (string line in ReadLines(filePath))
                 {
                     // Only a JSON object at the very end of a log line is considered; the greedy
                     // match runs from the first "{" to the final "}".
@@ -111,8 +112,8 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                                         .Where(path =>
                                         {
                                             var fileName = Path.GetFileName(path);
-                                            // Archived .zip logs pass this filter too, but they
-                                            // are later read line by line as plain text.
+                                            // Archived .zip logs pass this filter too; ReadLines
+                                            // reads the logs inside them.
                                             return GetFile(pluginName, fileName) || GetFromTheArchive(pluginName, fileName);
                                         });
             _log.FinishMethod();
@@ -126,6 +127,28 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
         private bool GetFromTheArchive(string pluginName, string fileName)
         {
             return fileName.EndsWith($"plugin-{pluginName}.zip", StringComparison.OrdinalIgnoreCase);
+        }
+        /// <summary>
+        /// A log is read line by line as text, and an archived .zip log entry by entry.
+        /// </summary>
+        private static IEnumerable<string> ReadLines(string filePath)
+        {
+            if (!filePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (string line in File.ReadLines(filePath)) { yield return line; }
+                yield break;
+            }
+            using (ZipArchive archive = ZipFile.OpenRead(filePath))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    using (StreamReader reader = new StreamReader(entry.Open()))
+                    {
+                        string line;
+                        while ((line = reader.ReadLine()) != null) { yield return line; }
+                    }
+                }
+            }
         }
         private bool IsFileAvailable(string path)
         {

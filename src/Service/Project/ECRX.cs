@@ -120,9 +120,9 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                         {
                             var dataGet = Get($@"http://{server}:{port}/v{version}/getevent");
 
-                            // An empty or failed GET ends the poller. Because more_events is not
-                            // cleared here, the waits on it below may never finish.
-                            if (string.IsNullOrEmpty(dataGet)) break;
+                            // An empty or failed GET ends the poller. more_events is cleared so that
+                            // the waits on it below still finish.
+                            if (string.IsNullOrEmpty(dataGet)) { more_events = false; break; }
 
                             var resultEvent = JsonConvert.DeserializeObject<EventAnswer>(dataGet);
                             if (string.IsNullOrEmpty(resultEvent?.eventName))
@@ -252,13 +252,6 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
             var more_events = true;
             var active = true;
 
-            // The state is preset to OnCard because no card step happens in a void. This lets the
-            // first ONTRNSTATUS be taken as the result.
-            state = State.OnCard;
-            // NOOPERATION unlocks the device for the void without starting a card authorisation.
-            Unlock(sum, "NOOPERATION");
-            Void(rrn);
-
             try
             {
                 EventProperties transaction_result = null;
@@ -272,8 +265,9 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                             var dataGet = Get($@"http://{server}:{port}/v{version}/getevent");
 
                             // Unlike Payment, an empty response retries after a 1 s delay instead
-                            // of stopping the poller.
-                            if (string.IsNullOrEmpty(dataGet)) continue;
+                            // of stopping the poller. more_events is cleared so that the waits on it
+                            // below still finish.
+                            if (string.IsNullOrEmpty(dataGet)) { more_events = false; continue; }
 
                             var resultEvent = JsonConvert.DeserializeObject<EventAnswer>(dataGet);
                             if (string.IsNullOrEmpty(resultEvent?.eventName))
@@ -315,10 +309,18 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                         }
                     }
                 }, source.Token);
+                // Drains any stale events before the void, so an old status cannot be taken as
+                // this refund's result.
                 while (more_events)
                 {
                     Thread.Sleep(100);
                 }
+                // The state is preset to OnCard because no card step happens in a void. This lets the
+                // first ONTRNSTATUS be taken as the result.
+                state = State.OnCard;
+                // NOOPERATION unlocks the device for the void without starting a card authorisation.
+                Unlock(sum, "NOOPERATION");
+                Void(rrn);
                 PluginContext.Log.DebugInfo("Wait");
                 Wait();
                 PluginContext.Log.FinishMethod("Wait finish transaction_result is", transaction_result);
@@ -551,7 +553,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                         {
                             var dataGet = Get($@"http://{server}:{port}/v{version}/getevent");
 
-                            if (string.IsNullOrEmpty(dataGet)) break;
+                            if (string.IsNullOrEmpty(dataGet)) { more_events = false; break; }
 
                             var resultEvent = JsonConvert.DeserializeObject<EventAnswer>(dataGet);
                             if (string.IsNullOrEmpty(resultEvent?.eventName))

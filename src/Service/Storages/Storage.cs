@@ -69,7 +69,7 @@ internal sealed class Storage : IStorage
         // closed, so rows sharing just one of them are closed too.
         _pluginDbContext.DocumentECRs.Where(x => x.OperationId == document.OperationId
                                                  || x.DocumentNr == document.DocumentNr)
-                                     .ForEachAsync(x => x.IsClosed = true);
+                                     .ForEachAsync(x => x.IsClosed = true).Wait();
 
         _pluginDbContext.SaveChanges();
         _log.FinishMethod();
