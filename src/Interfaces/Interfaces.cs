@@ -12,7 +12,7 @@ internal interface IValidator
 
 internal interface IStorage
 {
-    IEnumerable<DocumentECR> GetDocumentsByDatRange(int day);
+    IEnumerable<DocumentECR> GetDocumentsByDateRange(int day);
 
     void Save(string operationId, string documentNr, bool isClosed);
 }
@@ -41,7 +41,7 @@ internal interface IClosedDocument
 {
     void Closed((IViewManager viewManager, IReceiptPrinter receiptPrinter) tuple);
 
-    void EnterDocumentsEndClosed((IViewManager viewManager, IReceiptPrinter receiptPrinter) tuple);
+    void EnterDocumentAndClose((IViewManager viewManager, IReceiptPrinter receiptPrinter) tuple);
 
     void ClosedDocumentECRs(IEnumerable<DocumentECR> documentECRs);
 }

@@ -53,9 +53,9 @@ namespace Resto.Front.Api.ECRXConnectGE.Resource {
             }
         }
         
-        internal static string CustomDataINullOrEmpty {
+        internal static string CustomDataIsNullOrEmpty {
             get {
-                return ResourceManager.GetString("CustomDataINullOrEmpty", resourceCulture);
+                return ResourceManager.GetString("CustomDataIsNullOrEmpty", resourceCulture);
             }
         }
         

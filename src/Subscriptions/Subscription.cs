@@ -73,7 +73,7 @@ internal sealed class Subscription : IHostedService, IAsyncDisposable
         _subscriptions.Push(
             _pluginContext.OperationService.AddButtonToPluginsMenu(
                 "ECRXConnectGE: " + Resource.Resource.EnterTheDocumentNumberAndCloseIt,
-                _closedDocument.EnterDocumentsEndClosed));
+                _closedDocument.EnterDocumentAndClose));
 
         _subscriptions.Push(
             _pluginContext.OperationService.AddButtonToPluginsMenu(

@@ -37,7 +37,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
             _log.FinishMethod();
         }
 
-        public void EnterDocumentsEndClosed((IViewManager viewManager, IReceiptPrinter receiptPrinter) tuple)
+        public void EnterDocumentAndClose((IViewManager viewManager, IReceiptPrinter receiptPrinter) tuple)
         {
             _log.StartMethod();
             var stringResult = tuple.viewManager.ShowKeyboard(Resource.Resource.Document,
@@ -114,17 +114,17 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                                             var fileName = Path.GetFileName(path);
                                             // Archived .zip logs pass this filter too; ReadLines
                                             // reads the logs inside them.
-                                            return GetFile(pluginName, fileName) || GetFromTheArchive(pluginName, fileName);
+                                            return IsLogFile(pluginName, fileName) || IsArchivedLog(pluginName, fileName);
                                         });
             _log.FinishMethod();
             return logFiles;
         }
 
-        private static bool GetFile(string pluginName, string fileName)
+        private static bool IsLogFile(string pluginName, string fileName)
         {
             return fileName == $"plugin-{pluginName}.log" || fileName.EndsWith($"plugin-{pluginName}.log", StringComparison.OrdinalIgnoreCase);
         }
-        private bool GetFromTheArchive(string pluginName, string fileName)
+        private bool IsArchivedLog(string pluginName, string fileName)
         {
             return fileName.EndsWith($"plugin-{pluginName}.zip", StringComparison.OrdinalIgnoreCase);
         }

@@ -236,10 +236,9 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
         }
 
         /// <summary>
-        /// Refund by voiding the original operation. The rrn argument is passed as the operation id
-        /// to VOID, and the REFUND command is not used on this path.
+        /// Refund by voiding the original operation. The REFUND command is not used on this path.
         /// </summary>
-        public EventProperties Refund(decimal sum, string rrn, out List<string> receipts)
+        public EventProperties Refund(decimal sum, string operationId, out List<string> receipts)
         {
             PluginContext.Log.StartMethod(string.Empty);
             receipts = null;
@@ -320,7 +319,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                 state = State.OnCard;
                 // NOOPERATION unlocks the device for the void without starting a card authorisation.
                 Unlock(sum, "NOOPERATION");
-                Void(rrn);
+                Void(operationId);
                 PluginContext.Log.DebugInfo("Wait");
                 Wait();
                 PluginContext.Log.FinishMethod("Wait finish transaction_result is", transaction_result);

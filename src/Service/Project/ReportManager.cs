@@ -59,7 +59,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                 if (receipt.Count == 0)
                 {                    
                     _log.DebugWarn("receipt.Count == 0");
-                    var docECRs = _storage.GetDocumentsByDatRange(Day);
+                    var docECRs = _storage.GetDocumentsByDateRange(Day);
                     _closedDocument.ClosedDocumentECRs(docECRs);
                 }
                 foreach (var item in receipt)
@@ -78,14 +78,14 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
         {
             if (Settings.Default.UseMultipleTerminals)
             {
-                for (var iti = 0; iti < Settings.Default.ServersMultiple.Count; iti++)
+                for (var index = 0; index < Settings.Default.ServersMultiple.Count; index++)
                 {
                     yield return (
-                     Settings.Default.ServersMultiple[iti].Split('|')[1],
-                     int.Parse(Settings.Default.PortsMultiple[iti].Split('|')[1]),
-                     int.Parse(Settings.Default.ApiVersionsMultiple[iti].Split('|')[1]),
-                     Settings.Default.CurrenciesMultiple[iti].Split('|')[1],
-                     Settings.Default.LanguaresMultiple[iti].Split('|')[1]
+                     Settings.Default.ServersMultiple[index].Split('|')[1],
+                     int.Parse(Settings.Default.PortsMultiple[index].Split('|')[1]),
+                     int.Parse(Settings.Default.ApiVersionsMultiple[index].Split('|')[1]),
+                     Settings.Default.CurrenciesMultiple[index].Split('|')[1],
+                     Settings.Default.LanguaresMultiple[index].Split('|')[1]
                      );
                 }
             }

@@ -26,7 +26,7 @@ internal sealed class Storage : IStorage
     /// Covers UTC midnight `day` days ago up to one day past now. With day = 0 you get today's UTC
     /// records, and with day = 2 the two previous days are added.
     /// </summary>
-    public IEnumerable<DocumentECR> GetDocumentsByDatRange(int day)
+    public IEnumerable<DocumentECR> GetDocumentsByDateRange(int day)
     {
         _log.StartMethod("");
 

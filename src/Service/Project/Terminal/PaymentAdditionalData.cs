@@ -13,5 +13,5 @@ public class PaymentAdditionalData
 
     public static PaymentAdditionalData Create(IPaymentDataContext context) =>
         context.GetCustomData<PaymentAdditionalData>()
-        ?? new PaymentAdditionalData { Error = Resource.Resource.CustomDataINullOrEmpty };
+        ?? new PaymentAdditionalData { Error = Resource.Resource.CustomDataIsNullOrEmpty };
 }
