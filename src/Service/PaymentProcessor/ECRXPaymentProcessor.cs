@@ -45,7 +45,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.PaymentProcessor
             // terminal and the per-type lists are ignored.
             if (!Settings.Default.UseMultipleTerminals)
             {
-                PluginLog.DebugInfo(_log, $"Settings.Default.UseMultipleTerminals is", Settings.Default.UseMultipleTerminals);
+                PluginLog.DebugInfo(_log, "Settings.Default.UseMultipleTerminals is", Settings.Default.UseMultipleTerminals);
                 return (Settings.Default.Server, Settings.Default.Port, Settings.Default.ApiVersion,
                         Settings.Default.Currency, Settings.Default.Languare);
             }

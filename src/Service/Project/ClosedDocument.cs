@@ -167,7 +167,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
             {
                 return result = false;
             }
-            finally { _log.FinishMethod($"result is ", result); }
+            finally { _log.FinishMethod("result is ", result); }
         }
         private void AddDocuments(List<DocumentECR> documents, Match jsonMatch)
         {

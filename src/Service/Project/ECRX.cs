@@ -82,7 +82,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                 {
                     // Runs on every pass, including the early returns, so the log shows one finish
                     // entry per poll.
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     PluginContext.Log.FinishMethod(string.Empty);
                 }
             }
@@ -166,8 +166,6 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                                         CloseDoc(transaction_result.documentNr, transaction_result.operationID);
                                     break;
                                 case "ONPRINT":
-                                    if (state == State.OnTrnStatus)
-                                        state = State.OnTrnStatus;
                                     _receipts.Add(resultEvent.properties.receiptText);
                                     Thread.Sleep(1000);
                                     break;
@@ -202,8 +200,6 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                 PluginContext.Log.DebugInfo("Wait");
                 Wait();
                 PluginContext.Log.FinishMethod("Wait finish, rtransaction_result is", transaction_result);
-                if (transaction_result == null)
-                    return null;
                 return transaction_result;
             }
             catch (Exception ex)
@@ -228,7 +224,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
 
         private void LockDevice()
         {
-            var dataPost = Post($@"http://{server}:{port}/v{version}/executeposcmd", new
+            Post($@"http://{server}:{port}/v{version}/executeposcmd", new
             {
                 command = "LOCKDEVICE",
                 properties = new { idleText = "" }
@@ -275,7 +271,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                                 continue;
                             }
                             more_events = true;
-                            switch (resultEvent?.eventName)
+                            switch (resultEvent.eventName)
                             {
                                 case "ONTRNSTATUS":
                                     if (state == State.OnCard)
@@ -323,8 +319,6 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                 PluginContext.Log.DebugInfo("Wait");
                 Wait();
                 PluginContext.Log.FinishMethod("Wait finish transaction_result is", transaction_result);
-                if (transaction_result == null)
-                    return null;
                 return transaction_result;
             }
             catch (Exception ex)
@@ -365,7 +359,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
         {
             // Amounts are sent in minor units and truncated, so 12.345 becomes 1234. docNumber is
             // the first 30 of the GUID's 32 hex digits.
-            var dataPost = Post($@"http://{server}:{port}/v{version}/executeposcmd", new
+            Post($@"http://{server}:{port}/v{version}/executeposcmd", new
             {
                 command = "REFUND",
                 properties = new
@@ -380,7 +374,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
 
         private void Authorize(decimal sum)
         {
-            var dataPost = Post($@"http://{server}:{port}/v{version}/executeposcmd", new
+            Post($@"http://{server}:{port}/v{version}/executeposcmd", new
             {
                 command = "AUTHORIZE",
                 properties = new
@@ -394,7 +388,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
 
         private void RemoveCard()
         {
-            var dataPost = Post($@"http://{server}:{port}/v{version}/executeposcmd", new
+            Post($@"http://{server}:{port}/v{version}/executeposcmd", new
             {
                 command = "REMOVECARD",
                 properties = new { }
@@ -403,7 +397,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
 
         private void ClosePos()
         {
-            var dataPost = Post($@"http://{server}:{port}/v{version}/closepos", new { });
+            Post($@"http://{server}:{port}/v{version}/closepos", new { });
         }
 
         public void Void(string operation)
@@ -422,7 +416,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
 
         private void CloseDoc(string doc, string operation)
         {
-            var dataPost = Post($@"http://{server}:{port}/v{version}/executeposcmd", new
+            Post($@"http://{server}:{port}/v{version}/executeposcmd", new
             {
                 command = "CLOSEDOC",
                 properties = new
@@ -435,7 +429,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
 
         private void Unlock(decimal sum, string operation = "AUTHORIZE")
         {
-            var dataPost = Post($@"http://{server}:{port}/v{version}/executeposcmd", new
+            Post($@"http://{server}:{port}/v{version}/executeposcmd", new
             {
                 command = "UNLOCKDEVICE",
                 properties = new
@@ -586,7 +580,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
                     Thread.Sleep(100);
                 }
 
-                var dataPost = Post($@"http://{server}:{port}/v{version}/executeposcmd", new
+                Post($@"http://{server}:{port}/v{version}/executeposcmd", new
                 {
                     command = method,
                     properties = new { }

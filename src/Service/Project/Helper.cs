@@ -14,7 +14,7 @@ namespace Resto.Front.Api.ECRXConnectGE.Service.Project
         /// </summary>
         public static void Print(IReceiptPrinter printer, string receipt)
         {
-            PluginContext.Log.StartMethod($"receipt is", receipt);
+            PluginContext.Log.StartMethod("receipt is", receipt);
             var xElement = new XElement("doc");
             try
             {
